@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.ComponentModel.Composition;
 using VVVV.Core.Logging;
 using VVVV.PluginInterfaces.V2;
-using VVVV.Utils;
 using VVVV.Nodes;
 using VVVV.Audio;
 using ZenviNex.LanbeNia;
@@ -48,7 +47,7 @@ namespace VVVV.Nodes
             var bufferSize = VVVV.Audio.AudioService.Engine.Settings.BufferSize;
             // Audio is always requested as 32-bit float, which matches the float[] buffers filled
             // by FillBuffers.
-            _sampleFormat = SampleFormat.F32;
+            _sampleFormat = SampleFormat.Float;
             Media.SetAudioParams(_sampleFormat, _sampleRate, bufferSize, _channels);
         }
 

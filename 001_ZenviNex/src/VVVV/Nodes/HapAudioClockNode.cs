@@ -4,8 +4,6 @@ using System.ComponentModel.Composition;
 
 using VVVV.PluginInterfaces.V1;
 using VVVV.PluginInterfaces.V2;
-using VVVV.Utils.VColor;
-using VVVV.Utils.VMath;
 
 using FeralTic.DX11;
 using FeralTic.DX11.Resources;

@@ -689,6 +689,7 @@ namespace VVVV.Nodes
             FOutHasAudio[idx] = media.HasAudio;
 
             FOutStateString[idx] = media.State.ToString();
+            FOutErrorString[idx] = MediaError.NoError.ToString();
         }
 
         private void OnMediaEvent(object sender, MediaEvent.Type type, MediaError error, int idx)

@@ -86,12 +86,12 @@ namespace VVVV.Nodes
         }
 
         /// <summary>
-        /// Nothing to release here, and no UnregisterNode call balances the RegisterNode in the
-        /// constructor.
+        /// Nothing to release here; UnregisterNode balances the RegisterNode in the constructor.
         /// </summary>
         public void Dispose()
         {
             // doesn't own unmanaged/dx resources
+            MediaManager.Instance.UnregisterNode();
         }
 
         #endregion IPluginEvaluate and constructor/dispose

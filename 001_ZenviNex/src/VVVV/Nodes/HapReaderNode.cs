@@ -6,7 +6,6 @@ using VVVV.PluginInterfaces.V1;
 using VVVV.PluginInterfaces.V2;
 using ZenviNex.LanbeNia;
 using VVVV.Core.Logging;
-using VVVV.PluginInterfaces.V2.Graph;
 using System.Threading.Tasks;
 using System.Threading;
 

@@ -170,9 +170,9 @@ namespace VVVV.Nodes
 
             // These states mean opening finished, so a missed Opened event is made up for by
             // setting Opened on any later event.
-            var maybe_opened_state = m.State == MediaState.Initialization ||
-                                     m.State == MediaState.ReadyToPlay || 
-                                     m.State == MediaState.PlaybackPaused;
+            var maybe_opened_state = m.State == MediaState.Paused ||
+                                     m.State == MediaState.Playing || 
+                                     m.State == MediaState.Stopped;
             var set_opened = !FOutputOpened[idx] && maybe_opened_state;
             if (type == MediaEvent.Type.Opened) {
                 FOutputOpened[idx] = true;

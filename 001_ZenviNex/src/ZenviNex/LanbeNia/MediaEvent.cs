@@ -18,5 +18,26 @@ namespace ZenviNex.LanbeNia
 		GraphicsDeviceError,
 	}
 
+	public class MediaEvent
+	{
+		public enum Type
+		{
+			OpeningStarted,
+			Opened,
+			OpenFailed,
+			Loaded,
+			Loaded_Hap,
+			Loaded_FFmpeg,
+			PlaybackStarted,
+			PlaybackResumed,
+			PlaybackSuspended,
+			PlaybackStopped,
+			PlaybackErrorOccured,
+			ClosingStarted,
+			Closed,
+			Disposing,
+		}
+	}
+
 	public delegate void MediaEventHandler(object sender, MediaEvent.Type type, MediaError error);
 }

@@ -48,7 +48,7 @@ namespace ZenviNex.LanbeNia
                 NativeDll.Initialize();
 
                 var device = context.Device.InternalPointer;
-                NativeDll.VVVVPluginLoad(NativeDll.DeviceType.D3D11, (IntPtr)device);
+                NativeDll.VVVVPluginLoad(GraphicsInterfaceDeviceType.D3D11, (IntPtr)device);
 
                 _nativePluginLoaded = true;
             }
