@@ -6,25 +6,13 @@ namespace Tests
 {
     public class OpeningTests
     {
-        /// <summary>
-        /// Runs a patch as the example does and hands it over before it is disposed.
-        /// </summary>
-        static Patch Run(string patch, int frames, params string[] assignments)
-        {
-            var p = new Patch(patch, TextWriter.Null);
-            foreach (var assignment in assignments)
-                p.Set(assignment);
-            p.Run(frames);
-            return p;
-        }
-
         [Theory]
         [InlineData("0")]
         [InlineData("1")]
         public void HapPlayerOpensEachSlice(string preload)
         {
             string paths = Clips.Path("a.mov") + "," + Clips.Path("missing.mov") + ",," + Clips.Path("b.mov");
-            using (var p = Run("player", 120, "HapPlayer.Path=" + paths, "HapPlayer.Open=1", "HapPlayer.Preload To Memory=" + preload))
+            using (var p = Patches.Run("player", 120, "HapPlayer.Path=" + paths, "HapPlayer.Open=1", "HapPlayer.Preload To Memory=" + preload))
             {
                 Assert.Equal(new[] { "1", "0", "0", "1" }, p.Output("HapPlayer", "Opened"));
                 Assert.Equal(new[] { "2", "0", "0", "1" }, p.Output("HapPlayer", "Duration"));
@@ -42,8 +30,11 @@ namespace Tests
         public void HapPlayerClosesOnItsBang()
         {
             string paths = Clips.Path("a.mov") + "," + Clips.Path("b.mov");
-            using (var p = Run("player", 160, "HapPlayer.Path=" + paths, "HapPlayer.Open=1", "100:HapPlayer.Close=1"))
+            using (var p = Patches.Run("player", 0, "HapPlayer.Path=" + paths, "HapPlayer.Open=1"))
             {
+                int frame = Patches.RunUntil(p, q => Patches.First(q, "HapPlayer", "Opened") == "1");
+                p.Set(frame + 2 + ":HapPlayer.Close=1");
+                p.Run(30);
                 Assert.Equal(new[] { "0", "0" }, p.Output("HapPlayer", "Opened"));
                 Assert.Equal(new[] { "Closed", "Closed" }, p.Output("HapPlayer", "State String"));
                 Assert.Equal(new[] { "0", "0" }, p.Output("HapPlayer", "Duration"));
@@ -55,7 +46,7 @@ namespace Tests
         {
             string paths = string.Join(",", Clips.Path("a.mov"), Clips.Path("missing.mov"), "", Clips.Path("sound.wav"),
                                        Clips.Path("unknown.mov"), Clips.Path("junk.mov"), Clips.Path("b.mov"));
-            using (var p = Run("reader", 120, "HapReader.Path=" + paths, "HapReader.Open=1"))
+            using (var p = Patches.Run("reader", 120, "HapReader.Path=" + paths, "HapReader.Open=1"))
             {
                 Assert.Equal(new[] { "2", "0", "0", "0", "0", "0", "1" }, p.Output("HapReader", "Duration"));
                 Assert.Equal(new[] { "50", "0", "0", "0", "0", "0", "30" }, p.Output("HapReader", "Total Video Frames"));
@@ -70,7 +61,7 @@ namespace Tests
         [Fact]
         public void HapReaderCloseResetsTheInfo()
         {
-            using (var p = Run("reader", 120, "HapReader.Path=" + Clips.Path("a.mov"), "HapReader.Open=1", "60:HapReader.Close=1"))
+            using (var p = Patches.Run("reader", 120, "HapReader.Path=" + Clips.Path("a.mov"), "HapReader.Open=1", "60:HapReader.Close=1"))
             {
                 Assert.Equal(new[] { "0" }, p.Output("HapReader", "Duration"));
                 Assert.Equal(new[] { "0" }, p.Output("HapReader", "Has Audio"));

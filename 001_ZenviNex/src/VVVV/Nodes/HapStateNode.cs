@@ -45,7 +45,7 @@ namespace VVVV.Nodes
         public ISpread<string> FOutputErrorString;
 
         private Dictionary<Media, int> _mediaToSliceIdx = new Dictionary<Media, int>();
-        private ConcurrentBag<Tuple<object, MediaEvent.Type, MediaError, int>> _events = new ConcurrentBag<Tuple<object, MediaEvent.Type, MediaError, int>>();
+        private ConcurrentQueue<Tuple<object, MediaEvent.Type, MediaError, int>> _events = new ConcurrentQueue<Tuple<object, MediaEvent.Type, MediaError, int>>();
         private ConcurrentDictionary<Media, MediaEventHandler> _mediaToEventHandler = new ConcurrentDictionary<Media, MediaEventHandler>();
         #endregion fields & pins
 
@@ -123,9 +123,9 @@ namespace VVVV.Nodes
                 }
             }
 
-            // Swapping in an empty bag lets events raised during processing wait for the next
-            // Evaluate instead of being lost.
-            var oldPendingEvents = new ConcurrentBag<Tuple<object, MediaEvent.Type, MediaError, int>>();
+            // Swapping in an empty queue lets events raised during processing wait for the next
+            // Evaluate instead of being lost; they are handled in the order they were raised.
+            var oldPendingEvents = new ConcurrentQueue<Tuple<object, MediaEvent.Type, MediaError, int>>();
             lock (_events) {
                 oldPendingEvents = System.Threading.Interlocked.Exchange(ref _events, oldPendingEvents);
             }
@@ -139,7 +139,7 @@ namespace VVVV.Nodes
         }
 
         private void OnMediaEvent(object sender, MediaEvent.Type type, MediaError error, int idx) {
-            _events.Add(new Tuple<object, MediaEvent.Type, MediaError, int>(sender, type, error, idx));   
+            _events.Enqueue(new Tuple<object, MediaEvent.Type, MediaError, int>(sender, type, error, idx));   
         }
 
         private void OnMediaEventImpl(object sender, MediaEvent.Type type, MediaError error, int idx) {

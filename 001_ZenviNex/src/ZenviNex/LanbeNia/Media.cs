@@ -9,8 +9,8 @@ namespace ZenviNex.LanbeNia
 {
     /// <summary>
     /// One video file: its opening, state, events, playback clock, textures and sound. Open() starts
-    /// the work off the caller's thread and Update() finishes it, so every event but OpeningStarted
-    /// is raised from Update() or Close() on the caller's thread.
+    /// the work off the caller's thread and Update() finishes it and moves the clock; every event
+    /// is raised on the thread that calls Open(), Update(), Close() or a playback method.
     /// </summary>
     public class Media
     {
@@ -49,25 +49,148 @@ namespace ZenviNex.LanbeNia
         public int SourceAudioChannels => _info?.AudioChannels ?? 0;
 
         #region playback
-        public bool IsPlaying => false;
-        public float CurrentTime => 0;
-        public int VideoCurrentFrame => 0;
-        public int LoopsSinceStart => 0;
+        // The clock in seconds of the video, the frame shown, and when the clock last moved
+        double _time;
+        int _shownFrame;
+        long _clockTimestamp;
+        bool _started;
+        int _loopsSinceStart;
+        int _earlyDrops;
+        int _lateDrops;
+
+        public bool IsPlaying => State == MediaState.Playing;
+        public float CurrentTime => (float)_time;
+        public int VideoCurrentFrame => _shownFrame;
+        public int LoopsSinceStart => _loopsSinceStart;
+        /// <summary>
+        /// -1 loops for ever; n > 0 plays the range n times.
+        /// </summary>
         public int Loops { get; set; } = -1;
         public float PlaybackSpeed { get; set; } = 1;
         public int StartFrame { get; set; }
+        /// <summary>
+        /// 0 means the last frame.
+        /// </summary>
         public int EndFrame { get; set; }
         public bool FramedropEnabled { get; set; }
 
-        public void Play() { }
-        public void Pause() { }
-        public void SeekToFrame(int frame) { }
-        public void StepForward() { }
-        public void StepBackward() { }
+        int RangeStart => Math.Max(0, Math.Min(StartFrame, VideoNumFrames - 1));
+        int RangeEnd => (EndFrame <= 0) ? VideoNumFrames - 1 : Math.Max(RangeStart, Math.Min(EndFrame, VideoNumFrames - 1));
+
+        public void Play()
+        {
+            lock (_locker)
+            {
+                if (!IsOpened || State == MediaState.Playing)
+                    return;
+
+                // A stopped media plays its range again from the start
+                if (State == MediaState.Stopped)
+                {
+                    _loopsSinceStart = 0;
+                    ShowFrame(RangeStart);
+                }
+                bool resumed = _started && State == MediaState.Paused;
+                _started = true;
+                _clockTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
+                State = MediaState.Playing;
+                Raise(resumed ? MediaEvent.Type.PlaybackResumed : MediaEvent.Type.PlaybackStarted);
+            }
+        }
+
+        public void Pause()
+        {
+            lock (_locker)
+            {
+                if (State != MediaState.Playing)
+                    return;
+                State = MediaState.Paused;
+                Raise(MediaEvent.Type.PlaybackSuspended);
+            }
+        }
+
+        public void SeekToFrame(int frame)
+        {
+            lock (_locker)
+            {
+                if (IsOpened)
+                    ShowFrame(Math.Max(RangeStart, Math.Min(frame, RangeEnd)));
+            }
+        }
+
+        public void StepForward()
+        {
+            SeekToFrame(_shownFrame + 1);
+        }
+
+        public void StepBackward()
+        {
+            SeekToFrame(_shownFrame - 1);
+        }
 
         public void GetFramedropCount(out int early, out int late)
         {
-            early = late = 0;
+            early = _earlyDrops;
+            late = _lateDrops;
+        }
+
+        void ShowFrame(int frame)
+        {
+            _shownFrame = frame;
+            _time = frame / (double)VideoFramerate;
+        }
+
+        /// <summary>
+        /// Moves the clock by the real time that passed times the speed, and the shown frame after
+        /// it. The frame after the shown one is always prepared ahead; when the clock is more than
+        /// one frame on, framedrop shows the frame at the clock (the prepared one is a late drop,
+        /// the ones beyond it early drops), and no framedrop shows the next frame and holds the
+        /// clock to it.
+        /// </summary>
+        void UpdatePlayback()
+        {
+            int start = RangeStart, end = RangeEnd;
+            if (_shownFrame < start || _shownFrame > end)
+                ShowFrame(start);
+            if (State != MediaState.Playing)
+                return;
+
+            long now = System.Diagnostics.Stopwatch.GetTimestamp();
+            _time += (now - _clockTimestamp) / (double)System.Diagnostics.Stopwatch.Frequency * PlaybackSpeed;
+            _clockTimestamp = now;
+
+            int frame = (int)Math.Floor(_time * VideoFramerate);
+            int advance = frame - _shownFrame;
+            if (advance > 1)
+            {
+                if (FramedropEnabled)
+                {
+                    _lateDrops += 1;
+                    _earlyDrops += advance - 2;
+                }
+                else
+                {
+                    frame = _shownFrame + 1;
+                    _time = frame / (double)VideoFramerate;
+                }
+            }
+
+            // Past the range's end: back to its start, or stop on its last frame after the last pass
+            int length = end - start + 1;
+            while (frame > end)
+            {
+                if (Loops > 0 && _loopsSinceStart + 1 >= Loops)
+                {
+                    ShowFrame(end);
+                    State = MediaState.Stopped;
+                    Raise(MediaEvent.Type.PlaybackStopped);
+                    return;
+                }
+                _loopsSinceStart++;
+                frame -= length;
+                _time -= length / (double)VideoFramerate;
+            }
+            _shownFrame = Math.Max(frame, start);
         }
         #endregion playback
 
@@ -143,19 +266,18 @@ namespace ZenviNex.LanbeNia
             lock (_locker)
             {
                 var job = _openJob;
-                if (job == null)
-                    return;
-
-                if (State == MediaState.PreloadingToMemory && job.preloaded)
+                if (job != null && State == MediaState.PreloadingToMemory && job.preloaded)
                 {
                     State = MediaState.Opening;
                     Raise(MediaEvent.Type.Loaded);
                 }
-                if (job.task.IsCompleted)
+                if (job != null && job.task.IsCompleted)
                 {
                     _openJob = null;
                     FinishOpening(job);
                 }
+                if (IsOpened)
+                    UpdatePlayback();
             }
         }
 
