@@ -2,6 +2,7 @@
 // decoding work it does for Media, handed on to FFmpeg through FFMpegCore (ffmpeg and ffprobe on
 // PATH). The media's state, clock, events and textures are Media's own.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading.Tasks;
@@ -50,8 +51,41 @@ namespace ZenviNex.LanbeNia
             _device = IntPtr.Zero;
         }
 
+        /// <summary>
+        /// A media's textures as the render event sees them: the frame to show, and the frame it
+        /// uploaded last (-1 for none). The renderer stand-in holds no pixels, so an upload is
+        /// recorded here and not drawn.
+        /// </summary>
+        public class VideoTarget
+        {
+            public volatile int Frame;
+            public volatile int UploadedFrame = -1;
+        }
+
+        static readonly List<VideoTarget> _videoTargets = new List<VideoTarget>();
+
+        public static void AddVideoTarget(VideoTarget target)
+        {
+            lock (_videoTargets)
+                _videoTargets.Add(target);
+        }
+
+        public static void RemoveVideoTarget(VideoTarget target)
+        {
+            lock (_videoTargets)
+                _videoTargets.Remove(target);
+        }
+
+        /// <summary>
+        /// Uploads each media's frame into its textures; nothing before a device is loaded.
+        /// </summary>
         public static void OnRenderEvent()
         {
+            if (_device == IntPtr.Zero)
+                return;
+            lock (_videoTargets)
+                foreach (var target in _videoTargets)
+                    target.UploadedFrame = target.Frame;
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using FeralTic.DX11;
 using FeralTic.DX11.Resources;
+using SlimDX.DXGI;
 
 namespace ZenviNex.LanbeNia
 {
@@ -195,13 +196,106 @@ namespace ZenviNex.LanbeNia
         #endregion playback
 
         #region textures
-        public PixelFormat VideoPixelFormat => PixelFormat.None;
-        public List<DX11Texture2D> NativeTextures { get; } = new List<DX11Texture2D>();
-        public bool FirstVideoFrameUploaded => false;
+        static readonly Dictionary<string, PixelFormat> _hapFormats = new Dictionary<string, PixelFormat>
+        {
+            { "Hap1", PixelFormat.RGB },
+            { "Hap5", PixelFormat.RGBA },
+            { "HapY", PixelFormat.YCoCg },
+            { "HapM", PixelFormat.YCoCgAndAlphaP },
+            { "HapA", PixelFormat.Alpha },
+        };
 
+        NativeDll.VideoTarget _videoTarget;
+
+        public PixelFormat VideoPixelFormat { get; private set; }
+        /// <summary>
+        /// One texture a plane; lock it while reading it.
+        /// </summary>
+        public List<DX11Texture2D> NativeTextures { get; } = new List<DX11Texture2D>();
+        public bool FirstVideoFrameUploaded => _videoTarget != null && _videoTarget.UploadedFrame >= 0;
+
+        /// <summary>
+        /// Hap by its codec tag; any other codec by FFmpeg's pixel format, each member by its own
+        /// name (rgb24 is RGB).
+        /// </summary>
+        static PixelFormat ToPixelFormat(NativeDll.MediaInfo info)
+        {
+            PixelFormat format;
+            if (info.VideoCodec == "hap")
+                return _hapFormats.TryGetValue(info.VideoCodecTag, out format) ? format : PixelFormat.None;
+            if (info.VideoPixelFormat == "rgb24")
+                return PixelFormat.RGB;
+            return Enum.TryParse(info.VideoPixelFormat, true, out format) ? format : PixelFormat.None;
+        }
+
+        void AddTexture(int width, int height, Format format)
+        {
+            NativeTextures.Add(new DX11Texture2D(width, height, format));
+        }
+
+        /// <summary>
+        /// False until the media is opened; then one texture a plane, made once.
+        /// </summary>
         public bool CreateTextures(DX11RenderContext context)
         {
-            return false;
+            lock (_locker)
+            {
+                if (!IsOpened)
+                    return false;
+                if (_videoTarget != null)
+                    return true;
+
+                int width = VideoWidth, height = VideoHeight;
+                bool hap = _info.VideoCodec == "hap";
+                string name = VideoPixelFormat.ToString();
+                lock (NativeTextures)
+                {
+                    switch (VideoPixelFormat)
+                    {
+                        case PixelFormat.RGB:
+                            AddTexture(width, height, hap ? Format.BC1_UNorm : Format.R8G8B8A8_UNorm);
+                            break;
+                        case PixelFormat.RGBA:
+                            AddTexture(width, height, hap ? Format.BC3_UNorm : Format.R8G8B8A8_UNorm);
+                            break;
+                        case PixelFormat.YCoCg:
+                            AddTexture(width, height, Format.BC3_UNorm);
+                            break;
+                        case PixelFormat.YCoCgAndAlphaP:
+                            AddTexture(width, height, Format.BC3_UNorm);
+                            AddTexture(width, height, Format.BC4_UNorm);
+                            break;
+                        case PixelFormat.Alpha:
+                            AddTexture(width, height, Format.BC4_UNorm);
+                            break;
+                        case PixelFormat.None:
+                            break;
+                        default:
+                            // Planar YUV: Y, U, V (and A), 16 bits a value above 8 bits
+                            Format format = name.EndsWith("LE") ? Format.R16_UNorm : Format.R8_UNorm;
+                            int chromaWidth = name.Contains("444") ? width : (width + 1) / 2;
+                            int chromaHeight = name.Contains("420") ? (height + 1) / 2 : height;
+                            AddTexture(width, height, format);
+                            AddTexture(chromaWidth, chromaHeight, format);
+                            AddTexture(chromaWidth, chromaHeight, format);
+                            if (name.StartsWith("YUVA"))
+                                AddTexture(width, height, format);
+                            break;
+                    }
+                }
+                _videoTarget = new NativeDll.VideoTarget { Frame = _shownFrame };
+                NativeDll.AddVideoTarget(_videoTarget);
+                return true;
+            }
+        }
+
+        void ReleaseTextures()
+        {
+            if (_videoTarget != null)
+                NativeDll.RemoveVideoTarget(_videoTarget);
+            _videoTarget = null;
+            lock (NativeTextures)
+                NativeTextures.Clear();
         }
         #endregion textures
 
@@ -278,6 +372,8 @@ namespace ZenviNex.LanbeNia
                 }
                 if (IsOpened)
                     UpdatePlayback();
+                if (_videoTarget != null)
+                    _videoTarget.Frame = _shownFrame;
             }
         }
 
@@ -293,6 +389,7 @@ namespace ZenviNex.LanbeNia
 
             _info = job.info;
             _memory = job.memory;
+            VideoPixelFormat = ToPixelFormat(_info);
             IsOpened = true;
             State = MediaState.Paused;
             Raise(MediaEvent.Type.Opened);
@@ -311,6 +408,7 @@ namespace ZenviNex.LanbeNia
 
                 Raise(MediaEvent.Type.ClosingStarted);
                 _openJob = null;
+                ReleaseTextures();
                 _info = null;
                 _memory = null;
                 IsOpened = false;

@@ -1,0 +1,93 @@
+using System.Linq;
+using System.Threading;
+using FeralTic.DX11;
+using Xunit;
+using ZenviNex.LanbeNia;
+using static Tests.Patches;
+
+namespace Tests
+{
+    public class TextureTests
+    {
+        [Fact]
+        public void HapPlayerGivesTheTexturesOfEachFormat()
+        {
+            string paths = string.Join(",", Clips.Path("hap.mov"), Clips.Path("hap_alpha.mov"), Clips.Path("a.mov"), Clips.Path("h264.mp4"));
+            using (var p = Run("player", 0, "HapPlayer.Path=" + paths, "HapPlayer.Open=1", "HapPlayer.Play=1"))
+            {
+                RunUntil(p, q => First(q, "HapPlayer", "Opened") == "1");
+                p.Run(3);
+                // Hap Q through the HapQ effect's render target
+                Assert.Equal(new[] { "64x32 BC1_UNorm", "64x32 BC3_UNorm", "64x32 R8G8B8A8_UNorm", "64x32 R8_UNorm" },
+                             p.Output("HapPlayer", "Texture"));
+            }
+        }
+
+        [Fact]
+        public void HapTextureGivesTheReadersTextures()
+        {
+            string paths = string.Join(",", Clips.Path("hap.mov"), Clips.Path("hap_alpha.mov"), Clips.Path("a.mov"));
+            using (var p = Run("reader", 0, "HapReader.Path=" + paths, "HapReader.Open=1", "HapAudioClock.Play=1"))
+            {
+                RunUntil(p, q => q.Output("HapState", "Opened").All(o => o == "1"));
+                p.Run(3);
+                Assert.Equal(new[] { "64x32 BC1_UNorm", "64x32 BC3_UNorm", "64x32 R8G8B8A8_UNorm" }, p.Output("HapTexture", "Texture"));
+            }
+        }
+
+        static Media Open(string clip)
+        {
+            var media = new Media();
+            media.Open(Clips.Path(clip));
+            for (int i = 0; i < 1000 && media.State == MediaState.Opening; i++)
+            {
+                Thread.Sleep(10);
+                media.Update();
+            }
+            Assert.True(media.IsOpened);
+            return media;
+        }
+
+        [Theory]
+        [InlineData("hap.mov", PixelFormat.RGB, "64x32 BC1_UNorm")]
+        [InlineData("a.mov", PixelFormat.YCoCg, "64x32 BC3_UNorm")]
+        [InlineData("rgb24.mov", PixelFormat.RGB, "64x32 R8G8B8A8_UNorm")]
+        [InlineData("h264.mp4", PixelFormat.YUV420P, "64x32 R8_UNorm,32x16 R8_UNorm,32x16 R8_UNorm")]
+        [InlineData("yuv422p10le.mkv", PixelFormat.YUV422P10LE, "64x32 R16_UNorm,32x32 R16_UNorm,32x32 R16_UNorm")]
+        [InlineData("yuva444p10le.mkv", PixelFormat.YUVA444P10LE, "64x32 R16_UNorm,64x32 R16_UNorm,64x32 R16_UNorm,64x32 R16_UNorm")]
+        [InlineData("gray.mkv", PixelFormat.None, "")]
+        public void TexturesHaveOnePlaneEachInTheVideosFormat(string clip, PixelFormat pixelFormat, string planes)
+        {
+            var context = new DX11RenderContext();
+            var media = new Media();
+            Assert.False(media.CreateTextures(context));
+
+            media = Open(clip);
+            Assert.Equal(pixelFormat, media.VideoPixelFormat);
+            Assert.True(media.CreateTextures(context));
+            var textures = media.NativeTextures.ToArray();
+            Assert.Equal(planes, string.Join(",", textures.Select(t => t.Width + "x" + t.Height + " " + t.Format)));
+
+            Assert.True(media.CreateTextures(context));
+            Assert.Equal(textures, media.NativeTextures);
+
+            media.Close();
+            Assert.Empty(media.NativeTextures);
+        }
+
+        [Fact]
+        public void TheRenderEventUploadsTheFirstFrame()
+        {
+            // As a node does: the last one to leave unloads the native plugin
+            MediaManager.Instance.RegisterNode();
+            var context = new DX11RenderContext();
+            var media = Open("hap.mov");
+            media.CreateTextures(context);
+            Assert.False(media.FirstVideoFrameUploaded);
+            MediaManager.Instance.Update(context);
+            Assert.True(media.FirstVideoFrameUploaded);
+            media.Close();
+            MediaManager.Instance.UnregisterNode();
+        }
+    }
+}
