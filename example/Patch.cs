@@ -10,7 +10,9 @@ using System.Reflection;
 using System.Threading;
 using FeralTic.DX11;
 using FeralTic.DX11.Resources;
+using NAudio.Wave;
 using SlimDX;
+using VVVV.Audio;
 using VVVV.Core.Logging;
 using VVVV.DX11;
 using VVVV.Nodes;
@@ -50,6 +52,8 @@ namespace Example
         readonly List<Node> _nodes = new List<Node>();
         readonly DX11RenderContext _context = new DX11RenderContext();
         readonly TextWriter _log;
+        readonly Stopwatch _audioClock = new Stopwatch();
+        WaveFileWriter _wav;
         int _frame;
 
         /// <summary>
@@ -236,7 +240,38 @@ namespace Example
             }
             foreach (var node in _nodes)
                 (node.instance as IDX11ResourceHost)?.Update(_context);
+            PullAudio();
             _frame++;
+        }
+
+        /// <summary>
+        /// Writes what the audio device pulls to a WAV file, until the patch is disposed.
+        /// </summary>
+        public void WriteAudioTo(string path)
+        {
+            var format = WaveFormat.CreateIeeeFloatWaveFormat(AudioService.Engine.Settings.SampleRate, AudioService.Engine.AsioOut.NumberOfOutputChannels);
+            _wav = new WaveFileWriter(path, format);
+        }
+
+        /// <summary>
+        /// The device pulls the signals of the Audio Out pins for the time since the last frame.
+        /// </summary>
+        void PullAudio()
+        {
+            var signals = _nodes.SelectMany(n => n.outputs)
+                                .Where(slot => typeof(MultiChannelSignal).IsAssignableFrom(slot.sliceType))
+                                .SelectMany(Read).OfType<MultiChannelSignal>().ToList();
+            double seconds = _audioClock.Elapsed.TotalSeconds;
+            _audioClock.Restart();
+            foreach (var block in AudioService.Engine.AsioOut.Pull(signals, seconds))
+            {
+                if (_wav == null)
+                    continue;
+                var interleaved = new float[block.Length * block[0].Length];
+                for (int i = 0; i < interleaved.Length; i++)
+                    interleaved[i] = block[i % block.Length][i / block.Length];
+                _wav.WriteSamples(interleaved, 0, interleaved.Length);
+            }
         }
 
         public void Run(int frames)
@@ -294,6 +329,7 @@ namespace Example
         {
             foreach (var node in _nodes)
                 (node.instance as IDisposable)?.Dispose();
+            _wav?.Dispose();
         }
     }
 }

@@ -7,6 +7,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Threading.Tasks;
 using FFMpegCore;
+using FFMpegCore.Pipes;
 
 namespace ZenviNex.LanbeNia
 {
@@ -99,6 +100,34 @@ namespace ZenviNex.LanbeNia
         public static MediaInfo Probe(byte[] data)
         {
             return FromMemory(data, url => ToMediaInfo(FFProbe.Analyse(url)));
+        }
+
+        /// <summary>
+        /// The file's sound as interleaved float at that rate and channel count.
+        /// </summary>
+        public static float[] DecodeAudio(string path, int sampleRate, int channels)
+        {
+            return Decode(FFMpegArguments.FromFileInput(path), sampleRate, channels);
+        }
+
+        public static float[] DecodeAudio(byte[] data, int sampleRate, int channels)
+        {
+            return FromMemory(data, url => Decode(FFMpegArguments.FromUrlInput(url), sampleRate, channels));
+        }
+
+        static float[] Decode(FFMpegArguments input, int sampleRate, int channels)
+        {
+            using (var output = new MemoryStream())
+            {
+                input.OutputToPipe(new StreamPipeSink(output), options => options
+                        .WithCustomArgument("-vn -ac " + channels)
+                        .WithAudioSamplingRate(sampleRate)
+                        .ForceFormat("f32le"))
+                    .ProcessSynchronously();
+                var samples = new float[output.Length / sizeof(float)];
+                Buffer.BlockCopy(output.GetBuffer(), 0, samples, 0, samples.Length * sizeof(float));
+                return samples;
+            }
         }
 
         /// <summary>

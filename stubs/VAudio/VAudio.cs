@@ -1,6 +1,7 @@
 // Stand-in for VAudio, vvvv's audio engine, and its ASIO output device: the engine's settings, the
 // signal and source node types that HapAudio derives from, and silence.
 using System;
+using System.Collections.Generic;
 using VVVV.PluginInterfaces.V1;
 using VVVV.PluginInterfaces.V2;
 
@@ -53,6 +54,43 @@ namespace VVVV.Audio
     public class AsioOut
     {
         public int NumberOfOutputChannels { get; } = 2;
+
+        // Samples due but less than a block
+        double _due;
+
+        /// <summary>
+        /// As the device's callback does for the time that passed: pulls every signal block by
+        /// block (the engine's buffer size) and gives each block as the device's channels, the
+        /// signals' channels added up.
+        /// </summary>
+        public List<float[][]> Pull(IEnumerable<MultiChannelSignal> signals, double seconds)
+        {
+            var settings = AudioService.Engine.Settings;
+            int size = settings.BufferSize;
+            var blocks = new List<float[][]>();
+            for (_due += seconds * settings.SampleRate; _due >= size; _due -= size)
+            {
+                var block = Buffers(NumberOfOutputChannels, size);
+                foreach (var signal in signals)
+                {
+                    var buffers = Buffers(signal.OutputCount, size);
+                    signal.Read(buffers, 0, size);
+                    for (int c = 0; c < Math.Min(signal.OutputCount, NumberOfOutputChannels); c++)
+                        for (int i = 0; i < size; i++)
+                            block[c][i] += buffers[c][i];
+                }
+                blocks.Add(block);
+            }
+            return blocks;
+        }
+
+        static float[][] Buffers(int channels, int size)
+        {
+            var buffers = new float[channels][];
+            for (int c = 0; c < channels; c++)
+                buffers[c] = new float[size];
+            return buffers;
+        }
     }
 
     public abstract class MultiChannelSignal
@@ -65,6 +103,11 @@ namespace VVVV.Audio
         }
 
         protected abstract void FillBuffers(float[][] buffer, int offset, int sampleCount);
+
+        internal void Read(float[][] buffer, int offset, int sampleCount)
+        {
+            FillBuffers(buffer, offset, sampleCount);
+        }
     }
 
     /// <summary>

@@ -28,11 +28,13 @@ namespace ZenviNex.LanbeNia
             internal volatile bool preloaded;
             internal byte[] memory;
             internal NativeDll.MediaInfo info;
+            internal float[] sound;
             internal Task<MediaError> task;
         }
 
         readonly object _locker = new object();
         OpenJob _openJob;
+        string _path;
         NativeDll.MediaInfo _info;
         byte[] _memory;
 
@@ -93,6 +95,8 @@ namespace ZenviNex.LanbeNia
                 }
                 bool resumed = _started && State == MediaState.Paused;
                 _started = true;
+                _audioRead = false;
+                _audioAdvance = 0;
                 _clockTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
                 State = MediaState.Playing;
                 Raise(resumed ? MediaEvent.Type.PlaybackResumed : MediaEvent.Type.PlaybackStarted);
@@ -139,6 +143,7 @@ namespace ZenviNex.LanbeNia
         {
             _shownFrame = frame;
             _time = frame / (double)VideoFramerate;
+            _audioAdvance = 0;
         }
 
         /// <summary>
@@ -156,9 +161,15 @@ namespace ZenviNex.LanbeNia
             if (State != MediaState.Playing)
                 return;
 
+            // Once the sound is being read the clock follows it, so the picture follows the sound;
+            // else it runs on real time
             long now = System.Diagnostics.Stopwatch.GetTimestamp();
-            _time += (now - _clockTimestamp) / (double)System.Diagnostics.Stopwatch.Frequency * PlaybackSpeed;
+            if (SyncMode == SyncMode.SyncAudioMaster && _audioRead)
+                _time += _audioAdvance;
+            else
+                _time += (now - _clockTimestamp) / (double)System.Diagnostics.Stopwatch.Frequency * PlaybackSpeed;
             _clockTimestamp = now;
+            _audioAdvance = 0;
 
             int frame = (int)Math.Floor(_time * VideoFramerate);
             int advance = frame - _shownFrame;
@@ -300,13 +311,82 @@ namespace ZenviNex.LanbeNia
         #endregion textures
 
         #region audio
+        // The output format of every media
+        static int _outputSampleRate = 44100;
+        static int _outputChannels = 2;
+
+        // The sound, interleaved at the rate and channel count it was decoded at
+        Task<float[]> _soundTask;
+        int _soundSampleRate;
+        int _soundChannels;
+        // Media seconds of sound read since the clock last moved; whether the sound is being read
+        double _audioAdvance;
+        bool _audioRead;
+
+        /// <summary>
+        /// The sound is always handed out as float, in blocks of the caller's size.
+        /// </summary>
         public static void SetAudioParams(SampleFormat format, int sampleRate, int bufferSize, int channels)
         {
+            _outputSampleRate = sampleRate;
+            _outputChannels = channels;
         }
 
+        /// <summary>
+        /// The sound in the output format, decoded again when that has changed since opening; null
+        /// while it is decoded, and without audio.
+        /// </summary>
+        float[] Sound()
+        {
+            if (!enableAudio || !HasAudio)
+                return null;
+            if (_soundTask == null || _soundSampleRate != _outputSampleRate || _soundChannels != _outputChannels)
+            {
+                int sampleRate = _soundSampleRate = _outputSampleRate;
+                int channels = _soundChannels = _outputChannels;
+                string path = _path;
+                byte[] memory = _memory;
+                _soundTask = Task.Factory.StartNew(() => (memory != null) ? NativeDll.DecodeAudio(memory, sampleRate, channels)
+                                                                          : NativeDll.DecodeAudio(path, sampleRate, channels),
+                                                   TaskCreationOptions.LongRunning);
+            }
+            return (_soundTask.Status == TaskStatus.RanToCompletion) ? _soundTask.Result : null;
+        }
+
+        /// <summary>
+        /// While playing, copies sampleCount frames of sound from where the clock is (wrapped into
+        /// the play range, at PlaybackSpeed) and moves on; else silence.
+        /// </summary>
         public void FillAudioBuffer(float[] buffer, int offset, int sampleCount, int channels)
         {
-            Array.Clear(buffer, offset, sampleCount * channels);
+            lock (_locker)
+            {
+                float[] sound = IsPlaying ? Sound() : null;
+                if (sound == null || channels != _soundChannels)
+                {
+                    Array.Clear(buffer, offset, sampleCount * channels);
+                    return;
+                }
+
+                double start = RangeStart / (double)VideoFramerate;
+                double end = (RangeEnd + 1) / (double)VideoFramerate;
+                bool lastPass = Loops > 0 && _loopsSinceStart + 1 >= Loops;
+                double step = PlaybackSpeed / (double)_soundSampleRate;
+                for (int i = 0; i < sampleCount; i++)
+                {
+                    double position = _time + _audioAdvance + i * step;
+                    if (position >= end && !lastPass)
+                        position = start + (position - end) % (end - start);
+                    long frame = (long)(position * _soundSampleRate);
+                    for (int c = 0; c < channels; c++)
+                    {
+                        long index = frame * channels + c;
+                        buffer[offset + i * channels + c] = (position < end && index >= 0 && index < sound.Length) ? sound[index] : 0;
+                    }
+                }
+                _audioAdvance += sampleCount * step;
+                _audioRead = true;
+            }
         }
         #endregion audio
 
@@ -315,10 +395,12 @@ namespace ZenviNex.LanbeNia
             lock (_locker)
             {
                 var job = new OpenJob();
-                bool preload = preloadToMemory;
+                bool preload = preloadToMemory, audio = enableAudio;
+                int sampleRate = _soundSampleRate = _outputSampleRate, channels = _soundChannels = _outputChannels;
                 // FFmpeg is waited for on a thread of its own, not on one of the pool's
-                job.task = Task.Factory.StartNew(() => OpenWork(job, path, preload), TaskCreationOptions.LongRunning);
+                job.task = Task.Factory.StartNew(() => OpenWork(job, path, preload, audio, sampleRate, channels), TaskCreationOptions.LongRunning);
                 _openJob = job;
+                _path = path;
                 State = preload ? MediaState.PreloadingToMemory : MediaState.Opening;
                 Raise(MediaEvent.Type.OpeningStarted);
             }
@@ -327,7 +409,7 @@ namespace ZenviNex.LanbeNia
         /// <summary>
         /// Runs off the caller's thread; it only fills the job, and Update() takes the result.
         /// </summary>
-        static MediaError OpenWork(OpenJob job, string path, bool preload)
+        static MediaError OpenWork(OpenJob job, string path, bool preload, bool audio, int sampleRate, int channels)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
                 return MediaError.OpenInputError;
@@ -352,6 +434,20 @@ namespace ZenviNex.LanbeNia
                 return MediaError.NoStreamsError;
             if (job.info.VideoCodec == null)
                 return MediaError.FindCodecError;
+
+            // The sound in the output format of the time; without it the media plays silent
+            if (audio && job.info.HasAudio)
+            {
+                try
+                {
+                    job.sound = (job.memory != null) ? NativeDll.DecodeAudio(job.memory, sampleRate, channels)
+                                                     : NativeDll.DecodeAudio(path, sampleRate, channels);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogWarning("[LanbeNia] Media: can't decode the sound of " + path + ": " + e.Message);
+                }
+            }
             return MediaError.NoError;
         }
 
@@ -394,6 +490,8 @@ namespace ZenviNex.LanbeNia
             State = MediaState.Paused;
             Raise(MediaEvent.Type.Opened);
             Raise(_info.VideoCodec == "hap" ? MediaEvent.Type.Loaded_Hap : MediaEvent.Type.Loaded_FFmpeg);
+            if (job.sound != null)
+                _soundTask = Task.FromResult(job.sound);
             if (playOnOpen)
                 Play();
         }
@@ -411,6 +509,7 @@ namespace ZenviNex.LanbeNia
                 ReleaseTextures();
                 _info = null;
                 _memory = null;
+                _soundTask = null;
                 IsOpened = false;
                 State = MediaState.Closed;
                 Raise(MediaEvent.Type.Closed);
