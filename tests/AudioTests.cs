@@ -70,14 +70,7 @@ namespace Tests
 
         static Media Open(string clip, bool enableAudio)
         {
-            var media = new Media { enableAudio = enableAudio, SyncMode = SyncMode.SyncAudioMaster, FramedropEnabled = true };
-            media.Open(Clips.Path(clip));
-            for (int i = 0; i < 1000 && media.State == MediaState.Opening; i++)
-            {
-                Thread.Sleep(10);
-                media.Update();
-            }
-            return media;
+            return Opened(new Media { enableAudio = enableAudio, SyncMode = SyncMode.SyncAudioMaster, FramedropEnabled = true }, clip);
         }
 
         static float[] Read(Media media, int frames)

@@ -1,8 +1,10 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Threading;
 using Example;
 using Xunit;
+using ZenviNex.LanbeNia;
 
 namespace Tests
 {
@@ -32,6 +34,20 @@ namespace Tests
                 p.Run(1);
             }
             throw new Xunit.Sdk.XunitException("The patch did not get there in " + maxFrames + " frames");
+        }
+
+        /// <summary>
+        /// Opens the media as a node does, calling Update() until it has opened or failed.
+        /// </summary>
+        public static Media Opened(Media media, string clip)
+        {
+            media.Open(Clips.Path(clip));
+            for (int i = 0; i < 1000 && media.State == MediaState.Opening; i++)
+            {
+                Thread.Sleep(10);
+                media.Update();
+            }
+            return media;
         }
 
         /// <summary>

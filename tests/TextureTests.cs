@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading;
 using FeralTic.DX11;
 using Xunit;
 using ZenviNex.LanbeNia;
@@ -35,19 +34,6 @@ namespace Tests
             }
         }
 
-        static Media Open(string clip)
-        {
-            var media = new Media();
-            media.Open(Clips.Path(clip));
-            for (int i = 0; i < 1000 && media.State == MediaState.Opening; i++)
-            {
-                Thread.Sleep(10);
-                media.Update();
-            }
-            Assert.True(media.IsOpened);
-            return media;
-        }
-
         [Theory]
         [InlineData("hap.mov", PixelFormat.RGB, "64x32 BC1_UNorm")]
         [InlineData("a.mov", PixelFormat.YCoCg, "64x32 BC3_UNorm")]
@@ -62,7 +48,7 @@ namespace Tests
             var media = new Media();
             Assert.False(media.CreateTextures(context));
 
-            media = Open(clip);
+            media = Opened(new Media(), clip);
             Assert.Equal(pixelFormat, media.VideoPixelFormat);
             Assert.True(media.CreateTextures(context));
             var textures = media.NativeTextures.ToArray();
@@ -81,7 +67,7 @@ namespace Tests
             // As a node does: the last one to leave unloads the native plugin
             MediaManager.Instance.RegisterNode();
             var context = new DX11RenderContext();
-            var media = Open("hap.mov");
+            var media = Opened(new Media(), "hap.mov");
             media.CreateTextures(context);
             Assert.False(media.FirstVideoFrameUploaded);
             MediaManager.Instance.Update(context);

@@ -18,16 +18,12 @@ namespace VVVV.PluginInterfaces.V2
     {
         String,
         Filename,
-        Directory,
-        URL,
     }
 
     public enum PinVisibility
     {
         True,
         OnlyInspector,
-        Hidden,
-        False,
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -147,8 +147,8 @@ namespace ZenviNex.LanbeNia
         }
 
         /// <summary>
-        /// Moves the clock by the real time that passed times the speed, and the shown frame after
-        /// it. The frame after the shown one is always prepared ahead; when the clock is more than
+        /// Moves the clock by the sound read or by the real time that passed times the speed, and
+        /// the shown frame after it. The frame after the shown one is always prepared ahead; when the clock is more than
         /// one frame on, framedrop shows the frame at the clock (the prepared one is a late drop,
         /// the ones beyond it early drops), and no framedrop shows the next frame and holds the
         /// clock to it.
@@ -346,11 +346,17 @@ namespace ZenviNex.LanbeNia
                 int channels = _soundChannels = _outputChannels;
                 string path = _path;
                 byte[] memory = _memory;
-                _soundTask = Task.Factory.StartNew(() => (memory != null) ? NativeDll.DecodeAudio(memory, sampleRate, channels)
-                                                                          : NativeDll.DecodeAudio(path, sampleRate, channels),
-                                                   TaskCreationOptions.LongRunning);
+                _soundTask = Task.Factory.StartNew(() => DecodeSound(path, memory, sampleRate, channels), TaskCreationOptions.LongRunning);
             }
             return (_soundTask.Status == TaskStatus.RanToCompletion) ? _soundTask.Result : null;
+        }
+
+        /// <summary>
+        /// From memory when the file was preloaded.
+        /// </summary>
+        static float[] DecodeSound(string path, byte[] memory, int sampleRate, int channels)
+        {
+            return (memory != null) ? NativeDll.DecodeAudio(memory, sampleRate, channels) : NativeDll.DecodeAudio(path, sampleRate, channels);
         }
 
         /// <summary>
@@ -440,8 +446,7 @@ namespace ZenviNex.LanbeNia
             {
                 try
                 {
-                    job.sound = (job.memory != null) ? NativeDll.DecodeAudio(job.memory, sampleRate, channels)
-                                                     : NativeDll.DecodeAudio(path, sampleRate, channels);
+                    job.sound = DecodeSound(path, job.memory, sampleRate, channels);
                 }
                 catch (Exception e)
                 {
