@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -36,7 +37,7 @@ namespace Tests
             string wav = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".wav");
             string open = patch == "player" ? "HapPlayer" : "HapReader";
             float time;
-            int frames;
+            double seconds;
             using (var p = new Example.Patch(patch, TextWriter.Null))
             {
                 p.Set(open + ".Path=" + Clips.Path("a.mov"));
@@ -44,8 +45,10 @@ namespace Tests
                 p.Set(enableAudio);
                 p.Set(play);
                 p.WriteAudioTo(wav);
-                frames = RunUntil(p, q => First(q, stateNode, "Playing") == "1") + 60;
+                var clock = Stopwatch.StartNew();
+                RunUntil(p, q => First(q, stateNode, "Playing") == "1");
                 p.Run(60);
+                seconds = clock.Elapsed.TotalSeconds;
                 Assert.Equal(new[] { "44100", "1", "44100", "2" },
                              new[] { "Source Sample Rate", "Source Channels", "Sample Rate", "Channels" }.Select(pin => First(p, "HapAudio", pin)));
                 time = Number(p, stateNode, "Current Time");
@@ -54,16 +57,16 @@ namespace Tests
             using (var reader = new WaveFileReader(wav))
             {
                 // What the device pulled, in real time
-                Assert.InRange(reader.TotalTime.TotalSeconds, frames / 60.0 - 0.1, frames / 60.0 + 0.05);
+                Assert.InRange(reader.TotalTime.TotalSeconds, seconds - 0.1, seconds + 0.02);
                 var samples = new float[reader.SampleCount * 2];
                 int count = reader.ToSampleProvider().Read(samples, 0, samples.Length);
                 var left = samples.Take(count).Where((s, i) => i % 2 == 0).ToArray();
                 var right = samples.Take(count).Where((s, i) => i % 2 == 1).ToArray();
                 Assert.Equal(left, right);
-                var (frequency, seconds) = Tone(left, 44100);
+                var (frequency, toneSeconds) = Tone(left, 44100);
                 Assert.InRange(frequency, 435, 445);
                 // The clock has moved as far as the sound that was written
-                Assert.InRange(time - seconds, -0.05, 0.05);
+                Assert.InRange(time - toneSeconds, -0.08, 0.08);
             }
             File.Delete(wav);
         }

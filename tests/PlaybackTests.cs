@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using Xunit;
 using static Tests.Patches;
 
@@ -49,8 +50,11 @@ namespace Tests
             using (var p = Run("player", 0, "HapPlayer.Path=" + Clips.Path("a.mov"), "HapPlayer.Open=1", "HapPlayer.Play=1", "HapPlayer.Speed=2"))
             {
                 RunUntil(p, q => First(q, "HapPlayerState", "Playing") == "1");
-                p.Run(24);
-                Assert.InRange(Number(p, "HapPlayerState", "Current Time"), 0.7f, 1.0f);
+                float start = Number(p, "HapPlayerState", "Current Time");
+                var clock = Stopwatch.StartNew();
+                p.Run(30);
+                double ratio = (Number(p, "HapPlayerState", "Current Time") - start) / clock.Elapsed.TotalSeconds;
+                Assert.InRange(ratio, 1.8, 2.2);
             }
         }
 
