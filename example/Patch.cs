@@ -236,12 +236,28 @@ namespace Example
                 }
                 // Any empty input makes the spread empty
                 int spreadMax = node.inputs.Any(s => s.previous.Length == 0) ? 0 : node.inputs.Max(s => s.previous.Length);
-                ((IPluginEvaluate)node.instance).Evaluate(spreadMax);
+                Guard(node, () => ((IPluginEvaluate)node.instance).Evaluate(spreadMax));
             }
             foreach (var node in _nodes)
-                (node.instance as IDX11ResourceHost)?.Update(_context);
+                Guard(node, () => (node.instance as IDX11ResourceHost)?.Update(_context));
             PullAudio();
             _frame++;
+        }
+
+        /// <summary>
+        /// As vvvv does, a node that throws is reported and the patch runs on.
+        /// </summary>
+        void Guard(Node node, Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                lock (_log)
+                    _log.WriteLine(node.name + ": " + e.GetType().Name + ": " + e.Message);
+            }
         }
 
         /// <summary>
