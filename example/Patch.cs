@@ -255,8 +255,7 @@ namespace Example
             }
             catch (Exception e)
             {
-                lock (_log)
-                    _log.WriteLine(node.name + ": " + e.GetType().Name + ": " + e.Message);
+                new Logger { writer = _log }.Log(LogType.Error, node.name + ": " + e.GetType().Name + ": " + e.Message);
             }
         }
 
