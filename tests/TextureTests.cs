@@ -25,12 +25,14 @@ namespace Tests
         [Fact]
         public void HapTextureGivesTheReadersTextures()
         {
-            string paths = string.Join(",", Clips.Path("hap.mov"), Clips.Path("hap_alpha.mov"), Clips.Path("a.mov"));
+            // A planar and an unknown format take no other slice's texture
+            string paths = string.Join(",", Clips.Path("hap.mov"), Clips.Path("h264.mp4"), Clips.Path("gray.mkv"), Clips.Path("hap_alpha.mov"), Clips.Path("a.mov"));
             using (var p = Run("reader", 0, "HapReader.Path=" + paths, "HapReader.Open=1", "HapAudioClock.Play=1"))
             {
                 RunUntil(p, q => q.Output("HapState", "Opened").All(o => o == "1"));
                 p.Run(3);
-                Assert.Equal(new[] { "64x32 BC1_UNorm", "64x32 BC3_UNorm", "64x32 R8G8B8A8_UNorm" }, p.Output("HapTexture", "Texture"));
+                Assert.Equal(new[] { "64x32 BC1_UNorm", "64x32 R8_UNorm", "null", "64x32 BC3_UNorm", "64x32 R8G8B8A8_UNorm" },
+                             p.Output("HapTexture", "Texture"));
             }
         }
 

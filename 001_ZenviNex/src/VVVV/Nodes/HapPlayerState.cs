@@ -86,7 +86,8 @@ namespace VVVV.Nodes
         }
 
         /// <summary>
-        /// Nothing to release here; UnregisterNode balances the RegisterNode in the constructor.
+        /// Nothing to release here; UnregisterNode balances the RegisterNode in the
+        /// constructor.
         /// </summary>
         public void Dispose()
         {

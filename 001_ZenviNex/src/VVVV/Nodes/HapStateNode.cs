@@ -124,7 +124,7 @@ namespace VVVV.Nodes
             }
 
             // Swapping in an empty queue lets events raised during processing wait for the next
-            // Evaluate instead of being lost; they are handled in the order they were raised.
+            // Evaluate instead of being lost.
             var oldPendingEvents = new ConcurrentQueue<Tuple<object, MediaEvent.Type, MediaError, int>>();
             lock (_events) {
                 oldPendingEvents = System.Threading.Interlocked.Exchange(ref _events, oldPendingEvents);

@@ -219,17 +219,11 @@ namespace VVVV.Nodes
                             case PixelFormat.YUV444P16LE:
                             case PixelFormat.YUVA444P10LE:
                             case PixelFormat.YUVA444P16LE:
-                                // Planar formats write three planes at slice_idx * 4, +1 and +2;
-                                // for slice 1 that is outputs 4, 5 and 6.
-                                FOutputTexture[slice_idx * 4][context] = media.NativeTextures[0];
-                                FOutputTexture[slice_idx * 4 + 1][context] = media.NativeTextures[1];
-                                FOutputTexture[slice_idx * 4 + 2][context] = media.NativeTextures[2];
+                                FOutputTexture[slice_idx][context] = media.NativeTextures[0];
                                 break;
                             default:
                                 Debug.LogError("HapTextureNode: unknown pixel format " + media.VideoPixelFormat.ToString());
-                                // An unknown format stops the whole update, so later slices are
-                                // not processed this frame.
-                                return;
+                                break;
                         }
 
                         _mediaToTextureAssigned[media] = true;
