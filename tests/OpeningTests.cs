@@ -61,11 +61,14 @@ namespace Tests
         [Fact]
         public void HapReaderCloseResetsTheInfo()
         {
-            using (var p = Patches.Run("reader", 120, "HapReader.Path=" + Clips.Path("a.mov"), "HapReader.Open=1", "60:HapReader.Close=1"))
+            // A path added with no bang gets its slice at the Close bang
+            using (var p = Patches.Run("reader", 120, "HapReader.Path=" + Clips.Path("a.mov"), "HapReader.Open=1",
+                                       "5:HapReader.Path=" + Clips.Path("a.mov") + "," + Clips.Path("b.mov"), "60:HapReader.Close=1"))
             {
-                Assert.Equal(new[] { "0" }, p.Output("HapReader", "Duration"));
-                Assert.Equal(new[] { "0" }, p.Output("HapReader", "Has Audio"));
-                Assert.Equal(new[] { "0" }, p.Output("HapState", "Opened"));
+                Assert.DoesNotContain("null", p.Output("HapReader", "Hap Media"));
+                Assert.Equal(new[] { "0", "0" }, p.Output("HapReader", "Duration"));
+                Assert.Equal(new[] { "0", "0" }, p.Output("HapReader", "Has Audio"));
+                Assert.Equal(new[] { "0", "0" }, p.Output("HapState", "Opened"));
             }
         }
 

@@ -11,13 +11,13 @@ namespace Tests
         [Fact]
         public void HapPlayerGivesTheTexturesOfEachFormat()
         {
-            string paths = string.Join(",", Clips.Path("hap.mov"), Clips.Path("hap_alpha.mov"), Clips.Path("a.mov"), Clips.Path("h264.mp4"));
+            string paths = string.Join(",", Clips.Path("hap.mov"), Clips.Path("hap_alpha.mov"), Clips.Path("a.mov"), Clips.Path("h264.mp4"), Clips.Path("yuva444p10le.mkv"));
             using (var p = Run("player", 0, "HapPlayer.Path=" + paths, "HapPlayer.Open=1", "HapPlayer.Play=1"))
             {
                 RunUntil(p, q => First(q, "HapPlayer", "Opened") == "1");
                 p.Run(3);
-                // Hap Q through the HapQ effect's render target
-                Assert.Equal(new[] { "64x32 BC1_UNorm", "64x32 BC3_UNorm", "64x32 R8G8B8A8_UNorm", "64x32 R8_UNorm" },
+                // Hap Q through the HapQ effect's render target, YUVA through the YUV effect's
+                Assert.Equal(new[] { "64x32 BC1_UNorm", "64x32 BC3_UNorm", "64x32 R8G8B8A8_UNorm", "64x32 R8_UNorm", "64x32 R16G16B16A16_UNorm" },
                              p.Output("HapPlayer", "Texture"));
             }
         }
@@ -26,12 +26,12 @@ namespace Tests
         public void HapTextureGivesTheReadersTextures()
         {
             // A planar and an unknown format take no other slice's texture
-            string paths = string.Join(",", Clips.Path("hap.mov"), Clips.Path("h264.mp4"), Clips.Path("gray.mkv"), Clips.Path("hap_alpha.mov"), Clips.Path("a.mov"));
+            string paths = string.Join(",", Clips.Path("hap.mov"), Clips.Path("h264.mp4"), Clips.Path("gray.mkv"), Clips.Path("hap_alpha.mov"), Clips.Path("a.mov"), Clips.Path("yuva444p10le.mkv"));
             using (var p = Run("reader", 0, "HapReader.Path=" + paths, "HapReader.Open=1", "HapAudioClock.Play=1"))
             {
                 RunUntil(p, q => q.Output("HapState", "Opened").All(o => o == "1"));
                 p.Run(3);
-                Assert.Equal(new[] { "64x32 BC1_UNorm", "64x32 R8_UNorm", "null", "64x32 BC3_UNorm", "64x32 R8G8B8A8_UNorm" },
+                Assert.Equal(new[] { "64x32 BC1_UNorm", "64x32 R8_UNorm", "null", "64x32 BC3_UNorm", "64x32 R8G8B8A8_UNorm", "64x32 R16G16B16A16_UNorm" },
                              p.Output("HapTexture", "Texture"));
             }
         }

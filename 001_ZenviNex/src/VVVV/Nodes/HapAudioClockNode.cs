@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 
@@ -55,7 +56,7 @@ namespace VVVV.Nodes
 		[Output("Loops Since Start")]
         public ISpread<int> FNumberOfLoopsSinceStart;
 
-        private Dictionary<Media, int> _mediaToSpreadIdx = new Dictionary<Media, int>();
+        private ConcurrentDictionary<Media, int> _mediaToSpreadIdx = new ConcurrentDictionary<Media, int>();
 
         private void HandleHapMedia()
         {
@@ -80,6 +81,7 @@ namespace VVVV.Nodes
                 }
 
                 FHapMediaOut[idx] = hap;
+                var subscribed = _mediaToSpreadIdx.ContainsKey(hap);
                 _mediaToSpreadIdx[hap] = idx;
                 hap.playOnOpen = FPlay.SliceCount > 0 ? FPlay[idx % FPlay.SliceCount] : false;
 
@@ -91,9 +93,12 @@ namespace VVVV.Nodes
                 }
 
                 // The handler reads the index from the map at event time, not the loop variable,
-                // so a clip that moves to another slice gets its settings from the new slice. Each
-                // call adds one more handler to the clip.
-                hap.EventHandler += (_, _2, _3) => { OnMediaEvent(_, _2, _3, _mediaToSpreadIdx[hap]); };
+                // so a clip that moves to another slice gets its settings from the new slice. A
+                // clip gets one handler, when it is first seen.
+                if (!subscribed)
+                {
+                    hap.EventHandler += (_, _2, _3) => { OnMediaEvent(_, _2, _3, _mediaToSpreadIdx[hap]); };
+                }
             }
         }
 

@@ -319,7 +319,7 @@ namespace VVVV.Nodes
 
                     // Waits up to twice the per-frame timeout for the lock that Update() holds
                     // while it renders. If the lock is not taken, the media opened in this run are
-                    // never put into _mediaSpread and are never closed.
+                    // closed and the open is run again on a later Evaluate.
                     if (Monitor.TryEnter(_mediaSpreadLocker, 2*timeout))
                     {
                         try // finally: release the lock
@@ -380,6 +380,12 @@ namespace VVVV.Nodes
                         {
                             Monitor.Exit(_mediaSpreadLocker);
                         }
+                    }
+                    else
+                    {
+                        foreach (Media media in newMediaList)
+                            media?.Close();
+                        _openTriggered_but_TaskWasNotCompleted_or_LockFailed = true;
                     }
 
                 });
@@ -557,14 +563,15 @@ namespace VVVV.Nodes
                             {
                                 case PixelFormat.YCoCg:
                                 case PixelFormat.YCoCgAndAlphaP:
-                                    // YCoCg
+                                case PixelFormat.YUVA444P10LE:
+                                    // YCoCg, and YUVA through the YUV effect
                                     if (_info[media].textureEffect == null)
                                     {
                                         _info[media].textureEffect = this.CreateColorConversionEffect(context, media);
                                         _numEffects++;
                                     }
                                     _info[media].textureEffect.Apply(context);
-                                    // For YCoCg formats the output is the effect's converted
+                                    // For these formats the output is the effect's converted
                                     // texture, not the media's native texture.
                                     FOutputTexture[idx][context] = _info[media].textureEffect.GetTexture();
                                     break;
@@ -578,7 +585,6 @@ namespace VVVV.Nodes
                                 case PixelFormat.YUV420P12LE:
                                 case PixelFormat.YUV444P12LE:
                                 case PixelFormat.YUV444P16LE:
-                                case PixelFormat.YUVA444P10LE:
                                 case PixelFormat.YUVA444P16LE:
                                     FOutputTexture[idx][context] = media.NativeTextures[0];
                                     break;
@@ -695,7 +701,9 @@ namespace VVVV.Nodes
         private void OnMediaEvent(object sender, MediaEvent.Type type, MediaError error, int idx)
         {
             // 2020-07-28: Plugin code appears to be called from different the different threads
-            _events.Add(new Tuple<object, MediaEvent.Type, MediaError, int>(sender, type, error, idx));
+            // Under the lock Update() swaps the bag in, so no event goes into a bag already read.
+            lock (this._events)
+                _events.Add(new Tuple<object, MediaEvent.Type, MediaError, int>(sender, type, error, idx));
         }
 
         private void OnMediaEventImpl(object sender, MediaEvent.Type type, MediaError error, int idx)
@@ -742,6 +750,8 @@ namespace VVVV.Nodes
             // from the shared manager.
             foreach (Media media in _mediaSpread)
                 media?.Close();
+            foreach (Info info in _info.Values)
+                info.textureEffect?.Dispose();
 
             // Important: update MediaManager
             MediaManager.Instance.UnregisterNode();

@@ -66,7 +66,7 @@ namespace VVVV.Nodes
         public ILogger FLogger;
 
         private List<Media> _m = new List<Media>();
-        private Dictionary<Media, int> _mediaToSpreadIdx = new Dictionary<Media, int>();
+        private ConcurrentDictionary<Media, int> _mediaToSpreadIdx = new ConcurrentDictionary<Media, int>();
 
         /// <summary>
         /// Media events can arrive off the main thread; they are queued here and applied to the
@@ -183,16 +183,14 @@ namespace VVVV.Nodes
             }
 
             // Slices are rebuilt only on an Open or Close change; a new Path alone does nothing
-            // until the next bang.
+            // until the next bang, which then adds the slices it brought.
             if (!FOpen.IsChanged && !FClose.IsChanged) { return; }
 
             // Either spread being empty yields zero slices, which clears all outputs below.
             var count = FPath.SliceCount == 0 || FOpen.SliceCount == 0 ? 0 : 
                         Math.Max(FPath.SliceCount, FOpen.SliceCount);
             for (int i = 0; i < count; ++i) {
-                if (FPath.IsChanged) {
-                    HandlePath(i);
-                }
+                HandlePath(i);
                 if (FOpen.IsChanged) {
                     HandleOpen(i);
                 }
@@ -234,13 +232,19 @@ namespace VVVV.Nodes
         }
 
         public void Dispose() {
+            foreach (var m in _m) {
+                m.Close();
+            }
             _m.Clear();
             MediaManager.Instance.UnregisterNode();
             GC.SuppressFinalize(this);
         }
 
         private void OnMediaEvent(object sender, MediaEvent.Type type, MediaError error, int idx) {
-            _events.Add(new Tuple<object, MediaEvent.Type, MediaError, int>(sender, type, error, idx));     
+            // Under the lock Evaluate swaps the bag in, so no event goes into a bag already read.
+            lock (_events) {
+                _events.Add(new Tuple<object, MediaEvent.Type, MediaError, int>(sender, type, error, idx));     
+            }
         }
 
         private void OnMediaEventImpl(object sender, MediaEvent.Type type, MediaError error, int slice_idx) {

@@ -85,6 +85,11 @@ namespace VVVV.Nodes
                         // slice index instead of the loop's final value.
                         var _slice_idx = i;
                         MediaEventHandler handler = (_1, _2, _3) => OnMediaEvent(_1, _2, _3, _slice_idx);
+                        // The handler of the slice it moved from is removed first.
+                        MediaEventHandler oldHandler;
+                        if (_mediaToEventHandler.TryRemove(m, out oldHandler)) {
+                            m.EventHandler -= oldHandler;
+                        }
                         // The handler is stored so it can be removed again once the media reports
                         // Closed.
                         _mediaToEventHandler[m] = handler;
@@ -135,11 +140,17 @@ namespace VVVV.Nodes
         }
 
         public void Dispose() {
+            foreach (var item in _mediaToEventHandler) {
+                item.Key.EventHandler -= item.Value;
+            }
             MediaManager.Instance.UnregisterNode();
         }
 
         private void OnMediaEvent(object sender, MediaEvent.Type type, MediaError error, int idx) {
-            _events.Enqueue(new Tuple<object, MediaEvent.Type, MediaError, int>(sender, type, error, idx));   
+            // Under the lock Evaluate swaps the queue in, so no event goes into a queue already read.
+            lock (_events) {
+                _events.Enqueue(new Tuple<object, MediaEvent.Type, MediaError, int>(sender, type, error, idx));   
+            }
         }
 
         private void OnMediaEventImpl(object sender, MediaEvent.Type type, MediaError error, int idx) {

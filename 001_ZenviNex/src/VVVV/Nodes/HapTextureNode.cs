@@ -35,7 +35,7 @@ namespace VVVV.Nodes
         private void HandleHapMedia()
         {
             // An empty spread or a single null slice counts as "no media": every tracked media is
-            // queued for texture release and the bookkeeping is reset.
+            // queued for texture release, its handler detached and the bookkeeping is reset.
             if (FHapMedia.SliceCount == 0 || (FHapMedia.SliceCount == 1 && FHapMedia[0] == null))
             {
                 // The bag is locked because OnMediaEvent can add to it, and Update swaps it out
@@ -47,6 +47,7 @@ namespace VVVV.Nodes
                         var media = item.Key;
                         var sliceIdx = item.Value;
                         _aboutToBeClosed.Add(new Tuple<int, Media>(sliceIdx, media));
+                        DetachHandler(media);
                     }
                 }
                 _mediaToSliceIdx.Clear();
@@ -71,18 +72,19 @@ namespace VVVV.Nodes
                     _mediaToSliceIdx[media] = currentSliceIdx;
 
                     // Media that moved to another slice must be reassigned to the new output
-                    // slice, so its texture is marked unassigned.
+                    // slice, so its texture is marked unassigned and its handler, which reports
+                    // the old slice, is replaced below.
                     if (!isNew && currentSliceIdx != oldSliceIdx)
                     {
                         _mediaToTextureAssigned[media] = false;
+                        DetachHandler(media);
                     }
-                    else if (isNew)
+                    if (isNew || currentSliceIdx != oldSliceIdx)
                     {
                         _mediaToTextureAssigned[media] = false;
 
                         // The slice index is copied into a local so the closure keeps the index at
-                        // subscription time; the handler still reports this index even if the
-                        // media later moves.
+                        // subscription time; a move to another slice subscribes a new handler.
                         var _slice_idx = currentSliceIdx;
                         var handler = new MediaEventHandler((_1, _2, _3) => OnMediaEvent(_1, _2, _3, _slice_idx));
                         // The handler is stored so that OnMediaEvent can unsubscribe exactly this
@@ -92,6 +94,29 @@ namespace VVVV.Nodes
                         media.EventHandler += handler;
                     }
                 }
+            }
+
+            // Media no longer in the spread are released as when the spread empties.
+            foreach (var item in oldmediaToSliceIdx)
+            {
+                if (!_mediaToSliceIdx.ContainsKey(item.Key))
+                {
+                    lock (_aboutToBeClosed)
+                    {
+                        _aboutToBeClosed.Add(new Tuple<int, Media>(item.Value, item.Key));
+                    }
+                    DetachHandler(item.Key);
+                    _mediaToTextureAssigned.Remove(item.Key);
+                }
+            }
+        }
+
+        private void DetachHandler(Media media)
+        {
+            MediaEventHandler handler;
+            if (_mediaToEventHandler.TryRemove(media, out handler))
+            {
+                media.EventHandler -= handler;
             }
         }
 
@@ -185,6 +210,7 @@ namespace VVVV.Nodes
                         {
                             case PixelFormat.YCoCg:
                             case PixelFormat.YCoCgAndAlphaP:
+                            case PixelFormat.YUVA444P10LE:
                                 // If the effect cannot be built the raw YCoCg texture is output
                                 // unconverted.
                                 var textureEffect = CreateColorConversionEffect(context, media);
@@ -217,7 +243,6 @@ namespace VVVV.Nodes
                             case PixelFormat.YUV420P12LE:
                             case PixelFormat.YUV444P12LE:
                             case PixelFormat.YUV444P16LE:
-                            case PixelFormat.YUVA444P10LE:
                             case PixelFormat.YUVA444P16LE:
                                 FOutputTexture[slice_idx][context] = media.NativeTextures[0];
                                 break;
@@ -233,7 +258,18 @@ namespace VVVV.Nodes
         }
 
         public void Destroy(DX11RenderContext context, bool force) { }
-        public void Dispose() => MediaManager.Instance.UnregisterNode();
+        public void Dispose()
+        {
+            foreach (var media in _mediaToEventHandler.Keys)
+            {
+                DetachHandler(media);
+            }
+            foreach (var effect in _textureEffects.Values)
+            {
+                effect.Dispose();
+            }
+            MediaManager.Instance.UnregisterNode();
+        }
 
         #endregion IPluginEvaluate, IDX11ResourceHost and constructor/dispose
 
