@@ -22,7 +22,7 @@ namespace Tests
                 Assert.Equal(new[] { "1", "0", "0", "0" }, p.Output("HapPlayer", "Has Audio"));
                 Assert.Equal("Paused", p.Output("HapPlayer", "State String")[0]);
                 Assert.Equal("NoError", p.Output("HapPlayer", "Error String")[3]);
-                Assert.Equal(new[] { "44100" }, p.Output("HapAudio", "Source Sample Rate"));
+                Assert.Equal(new[] { "44100", "0", "0", "0" }, p.Output("HapAudio", "Source Sample Rate"));
             }
         }
 

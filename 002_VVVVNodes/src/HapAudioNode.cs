@@ -93,17 +93,24 @@ namespace VVVV.Nodes
             // once per new media rather than on every frame.
             if(instance.Media != FHapMedia[idx])
             {
+                // The previous media's handler is detached, so it no longer writes this slice.
+                if (instance.Media != null && _mediaToEventHandler.TryRemove(instance.Media, out MediaEventHandler oldHandler))
+                    instance.Media.EventHandler -= oldHandler;
                 SetAudioParams();
-                instance.Channels = _channels;
                 instance.SampleFormat = _sampleFormat;
                 instance.Media = FHapMedia[idx];
                 // The lambda captures idx so that events from this media update the output slice
                 // it was assigned to. The handler is kept in the dictionary so the same delegate
-                // can be detached later.
-                MediaEventHandler handler = (_1, _2, _3) => OnMediaEvent(_1, _2, _3, idx);
-                _mediaToEventHandler[instance.Media] = handler;
-                instance.Media.EventHandler += handler;
+                // can be detached later. A slice without media gets none.
+                if (instance.Media != null)
+                {
+                    MediaEventHandler handler = (_1, _2, _3) => OnMediaEvent(_1, _2, _3, idx);
+                    _mediaToEventHandler[instance.Media] = handler;
+                    instance.Media.EventHandler += handler;
+                }
             }
+            // Every signal follows the engine's channel count, which can change while it plays.
+            instance.Channels = _channels;
                 
             FChannelsOut[idx] = _channels;
             FSampleRateOut[idx] = _sampleRate;
@@ -111,6 +118,8 @@ namespace VVVV.Nodes
 
         protected override void SetOutputSliceCount(int sliceCount)
         {
+            FSourceSampleRateOut.SliceCount = sliceCount;
+            FSourceChannelsOut.SliceCount = sliceCount;
             FChannelsOut.SliceCount = sliceCount;
             FSampleRateOut.SliceCount = sliceCount;
         }
@@ -156,13 +165,13 @@ namespace ZenviNex.LanbeNia
 
         protected override void FillBuffers(float[][] buffer, int offset, int sampleCount)
         {
-            if (Enabled && Channels > 0)
+            if (Enabled && Channels > 0 && Media != null)
             {
                 var bufferSize = sampleCount * Channels;
                 // The scratch buffer grows to hold sampleCount * Channels floats and is reused
                 // between calls, so the audio thread does not allocate on every block.
                 FFileBuffer = NAudio.Utils.BufferHelpers.Ensure(FFileBuffer, bufferSize);
-                Media?.FillAudioBuffer(FFileBuffer, offset, sampleCount, Channels);
+                Media?.FillAudioBuffer(FFileBuffer, 0, sampleCount, Channels);
                 for (int i = 0; i < Channels; i++)
                 {
                     for (int j = 0; j < sampleCount; j++)
@@ -170,14 +179,14 @@ namespace ZenviNex.LanbeNia
                         // Source samples are interleaved frame by frame: sample j of channel i
                         // sits at j * Channels + i. With 2 channels and 3 samples, channel 1 reads
                         // indices 1, 3, 5.
-                        buffer[i][j] = FFileBuffer[i + j * Channels];
+                        buffer[i][offset + j] = FFileBuffer[i + j * Channels];
                     }
                 }
             }
             else
             {
-                // When the signal is disabled, or has no channels, every output gets silence
-                // instead of keeping stale samples.
+                // When the signal is disabled, or has no channels or media, every output gets
+                // silence instead of keeping stale samples.
                 for (int i = 0; i < Channels; i++)
                 {
                     VVVV.Audio.AudioUtils.ReadSilence(buffer[i], offset, sampleCount);
