@@ -72,11 +72,10 @@ namespace VVVV.Nodes
                     _mediaToSliceIdx[media] = currentSliceIdx;
 
                     // Media that moved to another slice must be reassigned to the new output
-                    // slice, so its texture is marked unassigned and its handler, which reports
-                    // the old slice, is replaced below.
+                    // slice: its handler, which reports the old slice, is detached here, and below
+                    // its texture is marked unassigned and a new handler attached.
                     if (!isNew && currentSliceIdx != oldSliceIdx)
                     {
-                        _mediaToTextureAssigned[media] = false;
                         DetachHandler(media);
                     }
                     if (isNew || currentSliceIdx != oldSliceIdx)
@@ -285,13 +284,9 @@ namespace VVVV.Nodes
             {
                 case MediaEvent.Type.ClosingStarted:
                     Media media = (Media)sender;
-                    MediaEventHandler removedEvent;
                     // TryRemove makes sure the handler is detached only once even if
                     // ClosingStarted arrives repeatedly.
-                    if (_mediaToEventHandler.TryRemove(media, out removedEvent))
-                    {
-                        media.EventHandler -= removedEvent;
-                    }
+                    DetachHandler(media);
 
                     lock (_aboutToBeClosed)
                     {
