@@ -104,7 +104,7 @@ namespace VVVV.Nodes
                 // can be detached later. A slice without media gets none.
                 if (instance.Media != null)
                 {
-                    MediaEventHandler handler = (_1, _2, _3) => OnMediaEvent(_1, _2, _3, idx);
+                    MediaEventHandler handler = (sender, type, error) => OnMediaEvent(sender, type, error, idx);
                     _mediaToEventHandler[instance.Media] = handler;
                     instance.Media.EventHandler += handler;
                 }

@@ -97,7 +97,7 @@ namespace VVVV.Nodes
                 // clip gets one handler, when it is first seen.
                 if (!subscribed)
                 {
-                    hap.EventHandler += (_, _2, _3) => { OnMediaEvent(_, _2, _3, _mediaToSpreadIdx[hap]); };
+                    hap.EventHandler += (sender, type, error) => { OnMediaEvent(sender, type, error, _mediaToSpreadIdx[hap]); };
                 }
             }
         }

@@ -279,7 +279,7 @@ namespace VVVV.Nodes
 
                         // avoid "Access to modified closure.": https://stackoverflow.com/a/9344302
                         int _slice_idx = idx;
-                        MediaEventHandler callback = (object _1, MediaEvent.Type _2, MediaError _3) => OnMediaEvent(_1, _2, _3, _slice_idx);
+                        MediaEventHandler callback = (object sender, MediaEvent.Type type, MediaError error) => OnMediaEvent(sender, type, error, _slice_idx);
                         // The same delegate instance has to be kept, because unsubscribing with -=
                         // needs the exact instance that was subscribed.
                         _mediaToEventHandler[media] = callback; // store the lambda, otherwise we will have to recreate it when we want to deregister event listener

@@ -117,7 +117,7 @@ namespace VVVV.Nodes
             _mediaToSpreadIdx[media] = slice_idx;
             // The slice index is looked up when the event fires, not captured now, so a later move
             // of this media to another slice routes its events there.
-            media.EventHandler += (_1, _2, _3) => OnMediaEvent(_1, _2, _3, _mediaToSpreadIdx[media]);
+            media.EventHandler += (sender, type, error) => OnMediaEvent(sender, type, error, _mediaToSpreadIdx[media]);
         }
 
         private void HandlePath(int idx) {

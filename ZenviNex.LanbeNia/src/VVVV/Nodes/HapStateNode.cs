@@ -84,7 +84,7 @@ namespace VVVV.Nodes
                         // A copy of the loop counter is captured so each handler keeps its own
                         // slice index instead of the loop's final value.
                         var _slice_idx = i;
-                        MediaEventHandler handler = (_1, _2, _3) => OnMediaEvent(_1, _2, _3, _slice_idx);
+                        MediaEventHandler handler = (sender, type, error) => OnMediaEvent(sender, type, error, _slice_idx);
                         // The handler of the slice it moved from is removed first.
                         MediaEventHandler oldHandler;
                         if (_mediaToEventHandler.TryRemove(m, out oldHandler)) {

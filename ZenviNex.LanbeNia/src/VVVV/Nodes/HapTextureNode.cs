@@ -85,7 +85,7 @@ namespace VVVV.Nodes
                         // The slice index is copied into a local so the closure keeps the index at
                         // subscription time; a move to another slice subscribes a new handler.
                         var _slice_idx = currentSliceIdx;
-                        var handler = new MediaEventHandler((_1, _2, _3) => OnMediaEvent(_1, _2, _3, _slice_idx));
+                        var handler = new MediaEventHandler((sender, type, error) => OnMediaEvent(sender, type, error, _slice_idx));
                         // The handler is stored so that OnMediaEvent can unsubscribe exactly this
                         // delegate.
                         _mediaToEventHandler[media] = handler;
