@@ -65,7 +65,7 @@ namespace VVVV.Nodes
         [Import()]
         public ILogger FLogger;
 
-        private List<Media> _m = new List<Media>();
+        private List<Media> _mediaSpread = new List<Media>();
         private ConcurrentDictionary<Media, int> _mediaToSpreadIdx = new ConcurrentDictionary<Media, int>();
 
         /// <summary>
@@ -95,15 +95,15 @@ namespace VVVV.Nodes
         }
 
         private void PlaceMediaAt(Media media, int slice_idx) {
-            if (_m.Count <= slice_idx) {
+            if (_mediaSpread.Count <= slice_idx) {
                 // Appending only keeps the list in step with slice indices when slice_idx equals
                 // Count; a larger index throws, so callers fill slices in ascending order.
-                _m.Insert(slice_idx, media);
+                _mediaSpread.Insert(slice_idx, media);
             } else {
                 // The replaced media is closed here, so a slice never keeps an older instance open
                 // behind the new one.
-                _m[slice_idx].Close();
-                _m[slice_idx] = media;
+                _mediaSpread[slice_idx].Close();
+                _mediaSpread[slice_idx] = media;
             }
 
             // Reset the info outputs so a slice shows zeros until this media raises its Opened
@@ -121,16 +121,16 @@ namespace VVVV.Nodes
         }
 
         private void HandlePath(int idx) {
-            if (idx >= _m.Count) {
+            if (idx >= _mediaSpread.Count) {
                 PlaceMediaAt(new Media(), idx);
             }
         }
 
         private void HandleOpen(int idx) {
-            // A slice without an Open bang still gets an empty media, so _m always covers every
-            // index below count before the output loop reads it.
+            // A slice without an Open bang still gets an empty media, so _mediaSpread always covers
+            // every index below count before the output loop reads it.
             if (!FOpen[idx % FOpen.SliceCount]) {
-                if (idx >= _m.Count) {
+                if (idx >= _mediaSpread.Count) {
                     PlaceMediaAt(new Media(), idx);
                 }
                 return;
@@ -153,22 +153,22 @@ namespace VVVV.Nodes
             if (!FClose[idx % FClose.SliceCount]) {
                 return;
             }
-            if (_m.Count == 0) {
+            if (_mediaSpread.Count == 0) {
                 return;
             }
 
             // An index beyond the opened media wraps around; with 2 media, Close slice 3 resets
             // media 1.
-            int dst_idx = idx % _m.Count;
+            int dst_idx = idx % _mediaSpread.Count;
             lock (_mediaToOpen) {
-                PlaceMediaAt(new Media(), dst_idx % _m.Count);
+                PlaceMediaAt(new Media(), dst_idx % _mediaSpread.Count);
             }
         }
 
         public void Evaluate(int SpreadMax) {
             UpdateLoggerIfNeeded();
 					
-            foreach (var m in _m) {
+            foreach (var m in _mediaSpread) {
                 m.Update();
             }
 
@@ -226,16 +226,15 @@ namespace VVVV.Nodes
             }
 
             for (int i = 0; i < count; ++i) {
-                var m = _m[i];
-                FOutputHapMedia[i] = m;
+                FOutputHapMedia[i] = _mediaSpread[i];
             }
         }
 
         public void Dispose() {
-            foreach (var m in _m) {
+            foreach (var m in _mediaSpread) {
                 m.Close();
             }
-            _m.Clear();
+            _mediaSpread.Clear();
             MediaManager.Instance.UnregisterNode();
             GC.SuppressFinalize(this);
         }
