@@ -125,7 +125,7 @@ namespace VVVV.Nodes
             var  hap = FHapMedia[idx % FHapMedia.SliceCount];
             var speed = FSpeed.SliceCount > 0 ? FSpeed[idx % FSpeed.SliceCount] : 1.0f;
 
-            hap.PlaybackSpeed = (float)speed;
+            hap.PlaybackSpeed = speed;
         }
 
         private void HandleDoSeek(int idx)
@@ -139,7 +139,7 @@ namespace VVVV.Nodes
 
             // VideoNumFrames is raised by one so that an EndFrame equal to the frame count still
             // passes the bound check below.
-            var numberOfFrames = hap.VideoNumFrames + 1; // +1 to make the checkex inclusive
+            var numberOfFrames = hap.VideoNumFrames + 1; // +1 to make the check inclusive
             var currentFrame   = hap.VideoCurrentFrame;
             var seekToFrame    = FSeekFrame[idx % FSeekFrame.SliceCount];
             var endFrame       = hap.EndFrame;

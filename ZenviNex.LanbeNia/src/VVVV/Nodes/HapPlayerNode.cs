@@ -462,11 +462,10 @@ namespace VVVV.Nodes
                     _numEffects--;
                 }
                 _info.Remove(media);
-                int _idx = idx; // avoid "Access to modified closure." // https://stackoverflow.com/a/9344302
                 // Close() can be slow, so it runs off the render thread. When it finishes, the
                 // slice's outputs are marked to reset.
                 Task.Run(() => { media.Close(); })
-                    .ContinueWith(antecedent => { _idxToNeedUpdateInfo[_idx] = true; }); // It may be a race (lock timeout) but I hope that it will be rare and harmless
+                    .ContinueWith(antecedent => { _idxToNeedUpdateInfo[idx] = true; }); // It may be a race (lock timeout) but I hope that it will be rare and harmless
             }
             if (_mediaToClose.Count > 0)
                 context.ResourcePool.ClearUnlocked();

@@ -160,8 +160,7 @@ namespace VVVV.Nodes
             }
             var m = (Media)sender;
 
-            var state_str = m.State.ToString();
-            FOutputStateString[idx] = state_str;
+            FOutputStateString[idx] = m.State.ToString();
 
             // On Closed the media is unsubscribed and forgotten, so reopening it at a slice
             // attaches a fresh handler.

@@ -306,22 +306,22 @@ namespace VVVV.Nodes
         /// </summary>
         private TextureEffect CreateColorConversionEffect(DX11RenderContext context, Media media)
         {
-            var pathToShaderFile = "";
+            var shaderName = "";
             var technique = "";
             switch (media.VideoPixelFormat)
             {
                 case PixelFormat.YCoCg:
-                    pathToShaderFile = "HapQ";
+                    shaderName = "HapQ";
                     technique = "HapQ";
                     break;
 
                 case PixelFormat.YCoCgAndAlphaP:
-                    pathToShaderFile = "HapQ";
+                    shaderName = "HapQ";
                     technique = "HapQAlpha";
                     break;
 
                 case PixelFormat.YUVA444P10LE:
-                    pathToShaderFile = "YUV";
+                    shaderName = "YUV";
                     technique = "YUVA2RGBA";
                     break;
 
@@ -331,7 +331,7 @@ namespace VVVV.Nodes
 
             try
             {
-                var effect = new TextureEffect(context, pathToShaderFile);
+                var effect = new TextureEffect(context, shaderName);
                 effect.SetTechnique(technique);
                 var texture0 = media.NativeTextures[0];
                 // Missing planes are passed as null so formats with fewer textures share one call.
@@ -343,7 +343,7 @@ namespace VVVV.Nodes
             }
             catch (Exception e)
             {
-                Debug.LogError("Can't create an effect with shader name " + pathToShaderFile);
+                Debug.LogError("Can't create an effect with shader name " + shaderName);
                 Debug.LogError("Error was " + e.GetType() + ": " + e);
                 // The embedded resource names are logged to help find why the shader could not be
                 // loaded.
